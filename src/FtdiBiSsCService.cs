@@ -77,7 +77,7 @@ namespace Dravonix
 
         /// <summary>
         /// Returns null when not connected. Otherwise it always returns an object. On a timeout,
-        /// short read or any other exception, RawData keeps its default value.
+        /// short read or any other exception, RawData keeps its default value and HasError is set.
         /// </summary>
         public async Task<EncoderData> ReadEncoderAsync()
         {
@@ -132,7 +132,7 @@ namespace Dravonix
             }
             catch (Exception ex)
             {
-
+                encoderData.HasError = true;
             }
 
             return encoderData;
