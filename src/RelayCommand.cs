@@ -23,7 +23,7 @@ namespace Dravonix
             remove => CommandManager.RequerySuggested -= value;
         }
 
-        public bool CanExecute(object parameter) => _CanExecute == null || _CanExecute(parameter);
+        public bool CanExecute(object parameter) => _CanExecute(parameter);
 
         public void Execute(object parameter) => _Execute(parameter);
     }
