@@ -11,7 +11,7 @@ namespace Dravonix
     {
         /// <summary>
         /// Ftdi, OpenByIndex and the other members called on it are used as they stand. This
-        /// service only owns the one handle and closes it in Disconnect.
+        /// service only owns the one handle and closes it in Disconnect or when ConnectAsync fails.
         /// </summary>
         private readonly Ftdi Ftdi;
         private bool isConnected;
@@ -48,21 +48,22 @@ namespace Dravonix
                     0x82, 0x00, 0x00 };
 
                 // isConnected becomes true only after every setup call and this write have
-                // returned without throwing. Any failure leaves it false and makes ConnectAsync
-                // return false.
+                // returned without throwing. Any failure leaves it false, closes the device if it
+                // was opened and makes ConnectAsync return false.
                 Ftdi.Write(bytConfiguration, bytConfiguration.Length);
                 isConnected = true;
             }
             catch (Exception ex)
             {
+                if (Ftdi.IsOpen) Ftdi.Close();
                 isConnected = false;
             }
             return isConnected;
         }
 
         /// <summary>
-        /// Disconnect does nothing unless ConnectAsync succeeded. A failed connect can leave the
-        /// device opened with isConnected still false, and this method will not close it.
+        /// Disconnect does nothing unless ConnectAsync succeeded. A failed connect has already
+        /// closed the device.
         /// </summary>
         public void Disconnect()
         {

@@ -156,7 +156,8 @@ namespace Dravonix
         private void DisconnectExecute(object obj)
         {
             // Cancellation comes before the device is closed, so the next Task.Delay ends the
-            // loop. A read that is already in flight can still run against the closed device.
+            // loop. A read that is already in flight fails on the closed device, and the loop
+            // drops its result.
             CancellationTokenSource?.Cancel();
             BissService.Disconnect();
             IsConnected = false;
@@ -175,6 +176,7 @@ namespace Dravonix
                 {
                     // Инициируем чтение данных с энкодера
                     var data = await BissService.ReadEncoderAsync();
+                    if (token.IsCancellationRequested) break;
 
                     // Обновляем UI в основном потоке
                     System.Windows.Application.Current.Dispatcher.Invoke(() =>

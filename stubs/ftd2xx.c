@@ -5,6 +5,7 @@
  *   FTD2XX_STUB_DEVICES  number of adapters (default 1)
  *   FTD2XX_STUB_FRAME    hex bytes the encoder answers to a clock-in command, e.g. "00 00 00 01 02";
  *                        unset or empty: the encoder answers nothing
+ *   FTD2XX_STUB_MPSSE    "0": the adapter has no MPSSE and refuses that bit mode
  */
 #include <stdlib.h>
 #include <string.h>
@@ -16,6 +17,8 @@ typedef void *FT_HANDLE;
 #define FT_OK 0
 #define FT_INVALID_HANDLE 1
 #define FT_DEVICE_NOT_FOUND 2
+#define FT_DEVICE_NOT_OPENED 3
+#define FT_INVALID_PARAMETER 6
 #define MAX_DEVICES 16
 #define QUEUE_SIZE 4096
 
@@ -63,6 +66,7 @@ FT_STATUS FT_CreateDeviceInfoList(DWORD *numDevs)
 FT_STATUS FT_Open(int index, FT_HANDLE *handle)
 {
     if (index < 0 || index >= device_count()) return FT_DEVICE_NOT_FOUND;
+    if (devices[index].open) return FT_DEVICE_NOT_OPENED;
     devices[index].open = 1;
     devices[index].rx_count = 0;
     *handle = &devices[index];
@@ -79,7 +83,12 @@ FT_STATUS FT_Close(FT_HANDLE h)
 
 FT_STATUS FT_ResetDevice(FT_HANDLE h) { return device(h) ? FT_OK : FT_INVALID_HANDLE; }
 
-FT_STATUS FT_SetBitMode(FT_HANDLE h, unsigned char mask, unsigned char mode) { return device(h) ? FT_OK : FT_INVALID_HANDLE; }
+FT_STATUS FT_SetBitMode(FT_HANDLE h, unsigned char mask, unsigned char mode)
+{
+    const char *mpsse = getenv("FTD2XX_STUB_MPSSE");
+    if (!device(h)) return FT_INVALID_HANDLE;
+    return mode == 0x02 && mpsse && strcmp(mpsse, "0") == 0 ? FT_INVALID_PARAMETER : FT_OK;
+}
 
 FT_STATUS FT_SetTimeouts(FT_HANDLE h, DWORD readTimeout, DWORD writeTimeout) { return device(h) ? FT_OK : FT_INVALID_HANDLE; }
 

@@ -16,6 +16,7 @@ public class BissCServiceTests
     {
         setenv("FTD2XX_STUB_DEVICES", devices, 1);
         setenv("FTD2XX_STUB_FRAME", frame, 1);
+        setenv("FTD2XX_STUB_MPSSE", "1", 1);
     }
 
     [Fact]
@@ -50,6 +51,10 @@ public class BissCServiceTests
         var service = new FtdiBissCService();
         Assert.False(await service.ConnectAsync(1));
 
+        // An adapter without MPSSE fails the setup after the open; the device must be closed again.
+        setenv("FTD2XX_STUB_MPSSE", "0", 1);
+        Assert.False(await service.ConnectAsync(0));
+        setenv("FTD2XX_STUB_MPSSE", "1", 1);
         Assert.True(await service.ConnectAsync(0));
         var data = await service.ReadEncoderAsync();
         Assert.True(data.HasError);

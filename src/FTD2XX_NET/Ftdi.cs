@@ -13,6 +13,7 @@ namespace Dravonix.FTD2XX_NET
         private const uint FT_OK = 0;
 
         private IntPtr _Handle = IntPtr.Zero;
+        public bool IsOpen => _Handle != IntPtr.Zero;
 
         public enum FT_BIT_MODES : byte
         {
