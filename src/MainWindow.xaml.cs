@@ -1,4 +1,3 @@
-using Microsoft.VisualBasic;
 using System.Windows;
 
 namespace Dravonix
