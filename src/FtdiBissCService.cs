@@ -112,12 +112,6 @@ namespace Dravonix
                 byte[] inputData = Ftdi.Read(bytesToRead);
                 if (inputData.Length < 5) throw new Exception($"Ошибка чтения данных: получено {inputData.Length} байт");
 
-                var encoderDataInBytes = new System.Text.StringBuilder();
-                foreach (byte b in inputData)
-                {
-                    encoderDataInBytes.Append($"{b:X2} ");
-                }
-
                 // If more than 5 bytes arrived, the extra bytes are dropped and only the first 5
                 // are decoded.
                 Array.Resize(ref inputData, 5);
@@ -127,7 +121,6 @@ namespace Dravonix
                 // Keeps the low 38 bits, then drops the lowest one. For example, 0x0102 &
                 // 0x3FFFFFFFFF is 0x0102, and shifted right by 1 it becomes 0x81.
                 EncoderDataRaw = (EncoderDataRaw & 0x3FFFFFFFFF) >> 1;
-                string EncoderDataInBin = Convert.ToString((long)EncoderDataRaw, 2);
 
                 encoderData.RawData = EncoderDataRaw;
             }
