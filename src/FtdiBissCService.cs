@@ -10,8 +10,8 @@ namespace Dravonix
     public class FtdiBissCService : IBissCService
     {
         /// <summary>
-        /// Ftdi, OpenByIndex and the other members called on it are used as they stand. This
-        /// service only owns the one handle and closes it in Disconnect or when ConnectAsync fails.
+        /// This service only owns the one handle and closes it in Disconnect or when ConnectAsync
+        /// fails.
         /// </summary>
         private readonly Ftdi Ftdi;
         private bool isConnected;
